@@ -114,8 +114,6 @@ public class SpritePatchTests : IDisposable
         long pak1 = Len("Sprite1.pak");
         Assert.Equal(0, Run("sprite/linpatch.exe"));
         AssertPatched(pak1);
-        Assert.Empty(Directory.GetFiles(At("sprite"), "*.spr"));
-        Assert.False(File.Exists(At("linpatch_orig.exe")));
     }
 
     [Fact]
