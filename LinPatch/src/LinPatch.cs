@@ -204,7 +204,7 @@ class LinPatch
         // Only a failure shows the log; success exits silently.
         if (code != 0)
             MessageBox.Show(_log.ToString(), "Sprite 패치 실패",
-                MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBoxButtons.OK, MessageBoxIcon.Error);
         return code;
     }
 
